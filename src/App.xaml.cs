@@ -29,7 +29,7 @@ public partial class App : Application
 
         var window = new MainWindow();
         MainWindow = window;
-        if (!Properties.Settings.Default.StartMinimizedToTray)
+        if (!WpfApp1.Properties.Settings.Default.StartMinimizedToTray)
         {
             window.Show();
         }

@@ -480,6 +480,21 @@ public partial class MainWindow : Window
         slider.Value = Math.Round(v);
     }
 
+    /// <summary>
+    /// Walks up from the pressed element, because the press lands on a part inside the thumb's
+    /// template rather than on the thumb itself.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null)
+        {
+            if (current is T match)
+                return match;
+            current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+        }
+        return null;
+    }
+
     private static Track? GetTrack(Slider slider)
     {
         // Forces the template to load so the part exists before first layout. Returns null if the
