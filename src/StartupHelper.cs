@@ -37,7 +37,7 @@ public static class StartupHelper
     public static void RepairIfEnabled()
     {
         using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true);
-        if (key?.GetValue(ValueName) is string value && value != Command)
+        if (key?.GetValue(ValueName) is { } value && !Equals(value, Command))
             key.SetValue(ValueName, Command);
     }
 }
