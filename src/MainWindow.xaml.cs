@@ -115,12 +115,12 @@ public partial class MainWindow : Window
                 // a show request.
                 if (_showEventStop) break;
 
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     // Checked again because exit may begin between posting and running.
                     if (!_showEventStop)
                         ShowFromTray();
-                }));
+                });
             }
         })
         {
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
         // ---- Context menu ----
         var menu = new WinFormsContextMenu();
         menu.Items.Add("Show", null, (_, __) => ShowFromTray());
-        menu.Items.Add("About", null, (_, __) => Dispatcher.BeginInvoke((Action)OpenAboutWindow));
+        menu.Items.Add("About", null, (_, __) => Dispatcher.BeginInvoke(OpenAboutWindow));
         menu.Items.Add("Exit", null, (_, __) => Dispatcher.Invoke(ExitApplication));
 
         _notifyIcon.ContextMenuStrip = menu;
